@@ -365,6 +365,19 @@ namespace Syromex.LiveUpdate
 
         private void AdjustButton(GButton btn, GButton prevBtn = null)
         {
+            if (!btn.Visible)
+                return;
+
+            // 10 pixels of room on each side of the text
+            int width = TextRenderer.MeasureText(btn.Text, btn.Font).Width + 20;
+            if (width > btn.Width)
+            {
+                btn.Left = btn.Right - width;
+                btn.Width = width;
+            }
+
+            if (prevBtn != null)
+                prevBtn.Left = btn.Left - 10 - prevBtn.Width;
         }
 
         private void MsgBox_FormClosed(object sender, FormClosedEventArgs e)
@@ -372,7 +385,7 @@ namespace Syromex.LiveUpdate
             if (autoClose)
                 return;
 
-            if (e.CloseReason == CloseReason.UserClosing && buttons == MessageBoxButtons.YesNo)
+            if (e.CloseReason == CloseReason.UserClosing && buttons == MessageBoxButtons.YesNo && this.DialogResult != DialogResult.Yes)
                 this.DialogResult = DialogResult.No;
         }
 

@@ -73,8 +73,8 @@ namespace Syromex.LiveUpdate
             this.liveUpdateDone = new LiveUpdateDoneHandler(updateDone);
             Uri uri = new Uri(url);
             webClient.Encoding = System.Text.Encoding.GetEncoding("UTF-8");
-            webClient.DownloadStringAsync(uri);
             webClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler(webClient_DownloadStringCompleted);
+            webClient.DownloadStringAsync(uri);
         }
 
         void webClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
