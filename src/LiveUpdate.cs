@@ -107,8 +107,7 @@ namespace Syromex.LiveUpdate
                 using (StringReader sr = new StringReader(result))
                 {
                     xmlDoc.Load(sr);
-                    XmlNode xmlNode = xmlDoc.DocumentElement;
-                    this.updateResponse.Parse(xmlNode);
+                    this.updateResponse.Parse(xmlDoc.DocumentElement);
                 }
             }
             catch (XmlException ex)
@@ -134,7 +133,6 @@ namespace Syromex.LiveUpdate
             {
                 return;
             }
-            string temp_path = Path.GetTempPath();
             //获取file name
             if (uri.Segments.Length > 0)
             {
@@ -145,7 +143,7 @@ namespace Syromex.LiveUpdate
             {
                 this.fileName = "MobileGoUpdateTempFile.exe";
             }
-            this.fileName = Path.Combine(temp_path, this.fileName);
+            this.fileName = Path.Combine(Path.GetTempPath(), this.fileName);
             webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnDownloadProgressChanged);
             webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(OnDownloadFileCompleted);
             webClient.DownloadFileAsync(uri, this.fileName);
