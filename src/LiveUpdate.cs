@@ -290,7 +290,7 @@ namespace Syromex.LiveUpdate
                     {
                         if (this.versionList.Count > 1)
                         {
-                            string img1 = System.Windows.Forms.Application.StartupPath + "\\" + "Skin" + "\\" + "Default\\updateDownArrow.png";
+                            string arrowImage = System.Windows.Forms.Application.StartupPath + "\\Skin\\Default\\updateDownArrow.png";
 
 
                             //完成添加
@@ -298,7 +298,7 @@ namespace Syromex.LiveUpdate
 
                             //添加点击按钮
                             strHtml.AppendLine("<button id=\"bt_display\"  style=\"font-weight:bolder;color:#4A9BE2;text-align:left;background-color: transparent; border: 0;\" onclick=\"controlDIV()\"  />");
-                            strHtml.Append(string.Format("<img src =\"{0} \"/>", img1));
+                            strHtml.Append(string.Format("<img src =\"{0} \"/>", arrowImage));
                             strHtml.Append("&nbsp;&nbsp;<u>" + WUL.Localization.ML.GetText("INF_ReadMoreVer", "Read more version") + "</u>");
                             strHtml.Append("</button>");
 
