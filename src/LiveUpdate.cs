@@ -322,7 +322,7 @@ namespace Syromex.LiveUpdate
 
         #endregion
 
-        #region Public Mehtods
+        #region Public Methods
         /// <summary>
         /// Process the Xml String
         /// </summary>
